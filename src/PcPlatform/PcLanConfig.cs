@@ -201,7 +201,7 @@ namespace PcPlatform
             "AssetAssistant/UnderGround/masterdata",
         };
         // What each part is called when it differs.
-        static readonly string[] PartWords = { "Pokemon data", "battle data", "contest data", "Underground data", "contest data" };
+        static readonly string[] PartWords = { "Pokemon data", "battle data", "contest data", "Underground data", "Dpr tables" };
         const string DprFile = "AssetAssistant/Dpr/masterdatas";
         // the game this player was built for
         const string CompiledFamily = "bdsp";
