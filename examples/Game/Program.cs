@@ -54,7 +54,7 @@ static class Game
         IntPtr key = UnmanagedMemoryManager.WriteUtf8("example key", ref keySize);
         IntPtr player = UnmanagedMemoryManager.WriteUtf8(name, ref nameSize);
         var players = new[] { new PiaPlugin.PlayerInfoNative { playerName = player, playerNameSize = nameSize - 1, nameStringLanguage = 1 } };
-        PcPia.RegisterStartupSession(10000, 1000, key, keySize, players, 1);
+        PcPia.RegisterStartupSession(10000, 1000, key, keySize - 1, players, 1);
         PcPia.ChangeStateAsync(PiaPlugin.State.SessionStartedUp);
         Wait(PiaPlugin.AsyncProcessId.ChangeState);
         return mode == "host" ? Host() : Join();
