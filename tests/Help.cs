@@ -31,6 +31,17 @@ static class Help
         return to;
     }
 
+    // This process's own build: stubs/game.
+    public static void ThisBuild()
+    {
+        lock (Root)
+        {
+            Harness.Env.Dir = Path.Combine(Game, "Dpr_Data");
+            UnityEngine.Application.streamingAssetsPath = Path.Combine(Harness.Env.Dir, "StreamingAssets");
+            PcLanConfig.Load();
+        }
+    }
+
     public static bool Until(Func<bool> ok, int ms = 10000)
     {
         var sw = Stopwatch.StartNew();

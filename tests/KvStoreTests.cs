@@ -29,12 +29,12 @@ public class KvStoreTests
             Assert.Equal("found door 3 open", NextKv(a));
             Assert.Equal("found door 3 open", NextKv(b));
 
-            b.Net.SendKv(Ask(2, "door"));
-            Assert.Equal("found door 3 open", NextKv(b));
             a.Net.SendKv(Ask(2, "bell"));
             Assert.Equal("gone bell", NextKv(a));
 
             a.Net.SendKv(Ask(3, "door"));   // not the owner: nothing happens
+            b.Net.SendKv(Ask(2, "door"));
+            Assert.Equal("found door 3 open", NextKv(b));
             b.Net.SendKv(Ask(3, "door"));
             Assert.Equal("gone door", NextKv(a));
             Assert.Equal("gone door", NextKv(b));

@@ -8,6 +8,17 @@ using System.Text;
 using System.Threading;
 using PcPlatform;
 
+// A load context with its own copy of this project and of the tests, so their statics are its own.
+sealed class Fresh : AssemblyLoadContext
+{
+    public Assembly Load(string name) { return LoadFromAssemblyName(new AssemblyName(name)); }
+
+    protected override Assembly Load(AssemblyName n)
+    {
+        return n.Name == "WorldHostApp" || n.Name == "Tests" ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, n.Name + ".dll")) : null;
+    }
+}
+
 // One game, calling PcPia as the game does, in an assembly load context of its own: its PcPia,
 // PcLan, LanNet and PcLanConfig are its own, so several sides run in one test. The tests reach it
 // through dynamic.
@@ -22,18 +33,10 @@ public sealed class Side : IDisposable
     readonly IntPtr buf = Marshal.AllocHGlobal(1024);
     volatile bool closed;
 
-    sealed class Context : AssemblyLoadContext
-    {
-        protected override Assembly Load(AssemblyName n)
-        {
-            return n.Name == "WorldHostApp" || n.Name == "Tests" ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, n.Name + ".dll")) : null;
-        }
-    }
-
     // A game on that game folder, up to SessionStartedUp; with a world port, on a world link too.
     public static dynamic New(string game, string name, int worldPort = 0)
     {
-        Type t = new Context().LoadFromAssemblyPath(typeof(Side).Assembly.Location).GetType("Side");
+        Type t = new Fresh().Load("Tests").GetType("Side");
         return Activator.CreateInstance(t, game, name, worldPort);
     }
 
