@@ -54,6 +54,24 @@ public class SessionTests
     }
 
     [Fact]
+    public void BrowseFiltersAndOtherBuildsAreNotListed()
+    {
+        string game = Help.CopyGame("lan_port=39690");
+        string other = Help.CopyGame("lan_port=39690");
+        File.AppendAllText(Path.Combine(other, "Dpr_Data/StreamingAssets/AssetAssistant/Pml/personal_masterdatas"), "edited");
+        using (dynamic host = Side.New(game, "Dawn"))
+        using (dynamic otherHost = Side.New(other, "Cyrus"))
+        using (dynamic joiner = Side.New(game, "Barry"))
+        {
+            Assert.Equal(0u, host.Create("pw", 4, false));
+            Assert.Equal(0u, otherHost.Create(null, 4, true));
+            Assert.Equal("1/4 closed", joiner.Browse());
+            Assert.Equal(1u, joiner.Browsed);
+            foreach (uint mask in new uint[] { 2, 4, 16, 4096 }) Assert.Null(joiner.Browse(mask));
+        }
+    }
+
+    [Fact]
     public void JoinRandomCreatesWhenAloneAndJoinsAnOpenSession()
     {
         string game = Help.CopyGame("lan_port=39640");
@@ -69,7 +87,7 @@ public class SessionTests
     }
 
     [Fact]
-    public void StandAloneInternetTypeFailsHigherStatesAndASecondInitializeSaysSo()
+    public void StandAloneInternetTypeOrLanOffFailsHigherStatesAndASecondInitializeSaysSo()
     {
         var internet = new PiaPlugin.InitializeFrameworkSettingNative { networkType = (int)PiaPlugin.NetworkType.Internet };
         Assert.Equal(0u, (uint)PcPia.InitializeFramework(internet).resultValue);
@@ -78,6 +96,8 @@ public class SessionTests
         Assert.True(state.isCompleted);
         Assert.Equal(PcPia.ResultNetworkConnectionIsLost, (uint)state.result.resultValue);
         Assert.Equal(PcPia.ResultAlreadyInitialized, (uint)PcPia.InitializeFramework(internet).resultValue);
+        using (dynamic off = Side.New(Help.CopyGame("lan=0"), "Dawn"))
+            Assert.Equal(PcPia.ResultWifiOff, off.Changed);
     }
 
     [Fact]
@@ -97,6 +117,27 @@ public class SessionTests
             Assert.Equal(0u, host.Kick(1));
             Assert.True(host.Saw("leave 1"));
             Assert.Equal(ConnectionLost, joiner.DispatchError());
+        }
+    }
+
+    [Fact]
+    public void SessionInformationDataLimitsAndStationQueries()
+    {
+        string game = Help.CopyGame("lan_port=39680");
+        using (dynamic host = Side.New(game, "Dawn"))
+        using (dynamic joiner = Side.New(game, "Barry"))
+        {
+            Assert.Equal(0u, host.Create(null, 4, true));
+            Assert.NotNull(joiner.Browse());
+            Assert.Equal(0u, joiner.Join(null));
+            Assert.True(host.Saw("join 1"));
+            Assert.Equal("2 stations, Dawn Barry, 2 ids, me 0 of host 0, host True, open 1", host.Info());
+            Assert.Equal("2 stations, Dawn Barry, 2 ids, me 1 of host 0, host False, open 1", joiner.Info());
+            Assert.True(Help.Until(() => joiner.Rtt > 0 && host.Rtt > 0));
+            Assert.Equal(PcPia.ResultInvalidArgument, joiner.Send(new string('x', 1025)));
+            Assert.Equal(11273u, host.ReadyReceive);
+            Assert.Equal(0u, joiner.Send(new string('x', 1024)));
+            Assert.True(Help.Until(() => host.ReadyReceive == 0u));
         }
     }
 

@@ -94,8 +94,18 @@ public sealed class Side : IDisposable
         };
     }
 
-    PiaPluginSession.SessionSearchCriteriaNative Criteria() { return new PiaPluginSession.SessionSearchCriteriaNative { localCommunicationId = CommId }; }
+    // mask's filters: 2 maximum 2, 4 opened only, 8 vacant only, 16 game mode 1, 4096 no password
+    PiaPluginSession.SessionSearchCriteriaNative Criteria(uint mask = 0)
+    {
+        return new PiaPluginSession.SessionSearchCriteriaNative
+        {
+            localCommunicationId = CommId, setCondMask = mask, participantNumMax = 2, isOpenedOnly = true,
+            isVacantOnly = true, gameMode = 1, isExcludeUserPasswordSet = true,
+        };
+    }
 
+    public uint Browsed { get { return PcPia.GetBrowsedSessionPropertyListSize(); } }
+    public uint Changed { get { return Wait(PiaPlugin.AsyncProcessId.ChangeState); } }
     public bool InWorld { get { return world.InWorld; } }
     public bool WorldHost { get { return world.IsHost; } }
     public bool IsHost { get { return PcPia.IsHost(); } }
@@ -108,9 +118,10 @@ public sealed class Side : IDisposable
     }
 
     // The first session found, as "current/max open|closed", or null.
-    public string Browse()
+    public string Browse() { return Browse(0); }
+    public string Browse(uint mask)
     {
-        PcPia.BrowseSession(Criteria());
+        PcPia.BrowseSession(Criteria(mask));
         Wait(PiaPlugin.AsyncProcessId.BrowseSession);
         if (PcPia.GetBrowsedSessionPropertyListSize() == 0) return null;
         var p = PcPia.GetBrowsedSessionProperty(0);
@@ -145,6 +156,27 @@ public sealed class Side : IDisposable
 
     // Whether this session event ("join 1", "leave 1") has come.
     public bool Saw(string e) { return Until(() => { lock (events) return events.Contains(e); }); }
+
+    // The session as the game reads it: its status, the stations' names and the station queries.
+    public string Info()
+    {
+        var st = new PiaPluginSession.SessionStatusNative();
+        PcPia.GetSessionStatus(ref st);
+        var names = new StringBuilder();
+        int size = Marshal.SizeOf<PiaPluginSession.StationInfoNative>();
+        for (int i = 0; i < st.stationNum; i++)
+        {
+            var p = Marshal.PtrToStructure<PiaPlugin.PlayerInfoNative>(Marshal.PtrToStructure<PiaPluginSession.StationInfoNative>(st.pStationInfoList + i * size).pStationInfoArray);
+            names.Append(' ').Append(Marshal.PtrToStringUTF8(p.playerName, p.playerNameSize));
+        }
+        IntPtr ids; int n;
+        PcPia.GetConstantIdList(out ids, out n);
+        return st.stationNum + " stations," + names + ", " + n + " ids, me " + PcPia.InlThisStationIndex() + " of host " + PcPia.InlHostStationIndex()
+            + ", host " + PcPia.IsHost() + ", open " + PcPia.GetSessionOpenStatus() + (st.hostConstantId == (ulong)Marshal.ReadInt64(ids) ? "" : ", host id?");
+    }
+
+    public int Rtt { get { return PcPia.GetRtt(PcPia.InlConstantId(PcPia.InlThisStationIndex() == 0 ? 1u : 0u)); } }
+    public uint ReadyReceive { get { return Value(PcPia.ReliableReadyReceive(Port)); } }
 
     public uint Open(bool open) { return Value(PcPia.OpenSession(open)); }
     public uint Update(int max) { return Value(PcPia.UpdateSession(new PiaPluginSession.UpdateSessionSettingNative { setCondMask = 8, participantNumMax = (ushort)max }, false)); }
