@@ -10,7 +10,6 @@ public class PcLanConfigTests
     // This build's card, but for what is given; part names the data part that differs.
     internal static byte[] Card(int proto = PcLanConfig.Protocol, string family = null, string release = null, string code = null, int part = -1)
     {
-        Help.ThisBuild();
         var w = new LanWriter().U8(1).U8(proto).Str(family ?? PcLanConfig.Family).Str(release ?? PcLanConfig.Release).Str(code ?? PcLanConfig.Code);
         for (int i = 0; i < PcLanConfig.Parts.Length; i++) w.Str(i == part ? "other" : PcLanConfig.Parts[i]);
         return w.Str("their label").ToArray();
