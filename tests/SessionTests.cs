@@ -168,7 +168,7 @@ public class SessionTests
         using (dynamic host = Side.New(game, "Dawn", 39450))
         using (dynamic joiner = Side.New(indirect, "Barry", 39450))
         {
-            Assert.True(Help.Until(() => host.InWorld && joiner.InWorld && host.WorldHost != joiner.WorldHost));
+            Assert.True(Help.Until(() => host.JoinedWorld || joiner.JoinedWorld));
             Assert.Equal(0u, host.Create(null, 4, true));
             Assert.Equal("1/4 open", joiner.Browse());
             Assert.Equal(0u, joiner.Join(null));

@@ -30,6 +30,7 @@ public sealed class Side : IDisposable
     readonly WorldNet world;
     readonly List<WorldEvent> worldEvents = new List<WorldEvent>();
     readonly List<string> events = new List<string>();
+    volatile string worldNews;   // the world's last Info event: hosting, merging, joined, lost
     readonly IntPtr buf = Marshal.AllocHGlobal(1024);
     volatile bool closed;
 
@@ -66,7 +67,7 @@ public sealed class Side : IDisposable
     // The game's loop, on a thread of its own.
     void Pump()
     {
-        if (world != null) { world.Poll(worldEvents); worldEvents.Clear(); }
+        if (world != null) { world.Poll(worldEvents); foreach (var e in worldEvents) if (e.Kind == LanFrame.Info) worldNews = e.Text; worldEvents.Clear(); }
         PcPia.Dispatch();
         var list = PcPia.GetSessionEventList();
         for (int i = 0; i < list.sessionEventNum; i++)
@@ -106,8 +107,8 @@ public sealed class Side : IDisposable
 
     public uint Browsed { get { return PcPia.GetBrowsedSessionPropertyListSize(); } }
     public uint Changed { get { return Wait(PiaPlugin.AsyncProcessId.ChangeState); } }
-    public bool InWorld { get { return world.InWorld; } }
-    public bool WorldHost { get { return world.IsHost; } }
+    // This side's world link joined another side's world and has not left it since.
+    public bool JoinedWorld { get { return worldNews == "joined"; } }
     public bool IsHost { get { return PcPia.IsHost(); } }
     public int State { get { return (int)PcPia.GetJoinProcessState(); } }
 
