@@ -72,17 +72,19 @@ public class SessionTests
     }
 
     [Fact]
-    public void JoinRandomCreatesWhenAloneAndJoinsAnOpenSession()
+    public void JoinRandomCreatesWhenAloneJoinsAnOpenSessionAndItOrABrowseEndsWhenTheNetworkIsFinalized()
     {
         string game = Help.CopyGame("lan_port=39640");
         using (dynamic a = Side.New(game, "Dawn"))
         using (dynamic b = Side.New(game, "Barry"))
+        using (dynamic c = Side.New(game, "Lucas"))
         {
             Assert.Equal(0u, a.JoinRandom());
             Assert.True(a.IsHost);
             Assert.Equal(0u, b.JoinRandom());
             Assert.False(b.IsHost);
             Assert.True(a.Saw("join 1"));
+            Assert.Equal("50182, then 0; 50182, then 0", c.CutShort());
         }
     }
 

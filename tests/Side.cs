@@ -142,6 +142,23 @@ public sealed class Side : IDisposable
         return Wait(PiaPlugin.AsyncProcessId.ChangeState);
     }
 
+    // A browse, then a join-random, that FinalizeNetwork cuts short: how each ended, then what a
+    // change to SessionStartedUp returns.
+    public string CutShort()
+    {
+        PcPia.BrowseSession(Criteria());
+        string browse = Finalized(PiaPlugin.AsyncProcessId.BrowseSession);
+        PcPia.RegisterJoinRandom(Setting(null, 4, true), new[] { Criteria() });
+        PcPia.ChangeStateAsync(PiaPlugin.State.SessionJoined);
+        return browse + "; " + Finalized(PiaPlugin.AsyncProcessId.ChangeState);
+    }
+
+    string Finalized(PiaPlugin.AsyncProcessId id)
+    {
+        PcPia.FinalizeNetwork();
+        return Wait(id) + ", then " + Value(PcPia.ChangeStateAsync(PiaPlugin.State.SessionStartedUp));
+    }
+
     public uint Send(string text)
     {
         byte[] b = Encoding.UTF8.GetBytes(text);

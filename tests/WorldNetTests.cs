@@ -8,11 +8,18 @@ public class WorldNetTests
     static string S(WorldEvent e) { return e == null ? null : Encoding.UTF8.GetString(e.Data); }
 
     [Fact]
-    public void TheLowerIdHostsAndTheOtherJoins()
+    public void TheLowerIdHostsAndTheOtherJoinsThenRestartsRejoinsAndStops()
     {
-        using (var high = new Member(39460, 9))
+        var high = new Member(39460, 9);
         using (var low = new Member(39460, 5))
+        {
             Assert.True(Help.Until(() => low.Net.IsHost && high.Joined));
+            high.Net.Stop();
+            high.Net.Start();
+            Assert.True(Help.Until(() => high.Joined));
+            // a stop that hangs fails here rather than hanging the run
+            Assert.True(System.Threading.Tasks.Task.Run(high.Dispose).Wait(5000));
+        }
     }
 
     [Fact]

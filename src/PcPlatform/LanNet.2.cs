@@ -64,14 +64,17 @@ namespace PcPlatform
             // Only one IO thread runs. Later calls do nothing while it is running.
             if (running) return;
             running = true;
-            thread = new Thread(Loop) { IsBackground = true, Name = "PcLan IO",
+            // A loop that StopThread ended may still be in its select wait: it sees that it was
+            // replaced and ends, and the new loop waits for that before it uses the select lists.
+            Thread old = thread;
+            thread = new Thread(() => { if (old != null) old.Join(); Loop(); }) { IsBackground = true, Name = "PcLan IO",
                                         Priority = ThreadPriority.AboveNormal };
             thread.Start();
         }
 
         public static void StopThread()
         {
-            // Loop sees running=false on its next pass. The thread is IsBackground, so nothing waits on it.
+            // Loop sees running=false on its next pass. The thread is IsBackground; only the next EnsureThread's loop waits on it.
             running = false;
         }
 
@@ -289,7 +292,7 @@ namespace PcPlatform
         // The select lists are built and serviced under PcLan.Gate; the wait in Select is not.
         static void Loop()
         {
-            while (running)
+            while (running && thread == Thread.CurrentThread)
             {
                 // Pass structure: under the lock, build the select lists; outside it, the Select syscall (which can
                 // block for up to 5ms); back under it, Service walks the sockets select() said were ready, then the timers.
@@ -355,7 +358,9 @@ namespace PcPlatform
                 }
                 catch (Exception)
                 {
-                    // EBADF when a socket we were watching got closed under us; the next pass rebuilds the list.
+                    // EBADF when a socket we were watching got closed under us. The lists were not
+                    // trimmed, so they are emptied for this pass; the next pass rebuilds them.
+                    readList.Clear(); writeList.Clear(); errList.Clear();
                     Thread.Sleep(2);
                 }
 

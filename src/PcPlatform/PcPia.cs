@@ -373,13 +373,16 @@ namespace PcPlatform
         {
             // The session is left only when dropping from at least NetworkStartedUp to below
             // SessionStartedUp; smaller drops keep it. Clearing the step makes later browse or
-            // join completions fall through to the normal id check.
+            // join completions fall through to the normal id check, where they are dropped.
             if (Lan)
             {
                 // Dropping below a started session leaves it.
                 if (state < PiaPlugin.State.SessionStartedUp && joinState >= PiaPlugin.State.NetworkStartedUp)
                     PcLan.LeaveSession(why);
-                // The search stops with whatever wanted it.
+                // The search stops with whatever wanted it. A browse, join or join-random in
+                // flight, whose completion the leave drops, ends as a lost connection.
+                if (!asyncDone)
+                    End(ResultNetworkConnectionIsLost);
                 joinRandomStep = 0;
             }
             // Descend never raises the state.

@@ -125,6 +125,9 @@ namespace PcPlatform
 
     public void Start()
     {
+      // The IO thread that Stop ended is waited out first, so that it does not go on beside the
+      // new one or close the new sockets on its way out.
+      if (!running && thread != null) thread.Join();
       lock (gate)
       {
         // Start does nothing while the world is already active.
