@@ -42,7 +42,7 @@ static class Game
         // Any id but 0 and 1, the dedicated world host's.
         ulong id = 0;
         while (id <= WorldNet.DedicatedId) id = BitConverter.ToUInt64(RandomNumberGenerator.GetBytes(8), 0);
-        world = new WorldNet(39310, PcLanConfig.Bind, peers, "bdsp-world/" + 7 + "/" + PcLanConfig.Fingerprint, id, s => Harness.Env.Log(s));
+        world = new WorldNet(39310, PcLanConfig.Bind, peers, "bdsp-world/" + LanFrame.Version + "/" + PcLanConfig.Fingerprint, id, s => Harness.Env.Log(s));
         world.SetProfile(new LanWriter().U8(0).Str(name).ToArray());
         LanTunnel.World = world;
         world.Start();

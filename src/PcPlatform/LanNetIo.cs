@@ -87,7 +87,7 @@ namespace PcPlatform
             // Try the port the user asked for and a few above it. Notably this is what happens when you run a host and
             // a client copy on the same machine to test; rather than failing we end up on the next port and the
             // join code picks the right one out of our own beacon.
-            for (int i = 0; i < 8 && Listener == null; i++)
+            for (int i = 0; i < PcLanConfig.PortSpan && Listener == null; i++)
             {
                 int port = PcLanConfig.Port + i;
                 Socket tcp = null, udp = null;
@@ -121,7 +121,7 @@ namespace PcPlatform
             if (Listener == null)
             {
                 // The range printed is the eight ports the loop tries.
-                PcConfig.Log("LAN: no free port in " + PcLanConfig.Port + ".." + (PcLanConfig.Port + 7) + " - cannot host");
+                PcConfig.Log("LAN: no free port in " + PcLanConfig.Port + ".." + (PcLanConfig.Port + PcLanConfig.PortSpan - 1) + " - cannot host");
                 return false;
             }
             PcConfig.Log("LAN: hosting on port " + ListenPort + " (TCP + UDP)");
@@ -210,7 +210,7 @@ namespace PcPlatform
             if (LanTunnel.Up) LanTunnel.Send(0, LanTunnel.Pack(MsgProbe, probe));
             if (Prober == null || !PcLanConfig.Direct) return;
             foreach (IPAddress ip in targets)
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < PcLanConfig.PortSpan; i++)
                     try { Prober.SendTo(probe, new IPEndPoint(ip, PcLanConfig.Port + i)); } catch (SocketException) { }
         }
 
@@ -623,7 +623,7 @@ namespace PcPlatform
                 // 1..4096 cannot be resynchronised, so the connection is dropped rather than
                 // skipping bytes.
                 int len = c.In[pos] | c.In[pos + 1] << 8;
-                if (len < 1 || len > 4096) { Lost(c, "bad frame"); return false; }
+                if (len < 1 || len > LanMsg.MaxFrame) { Lost(c, "bad frame"); return false; }
                 if (c.InLen - pos - 2 < len) break;
                 byte type = c.In[pos + 2];
                 // len counts the type byte, so the body is one byte shorter.

@@ -33,7 +33,7 @@ namespace PcPlatform
 
         public static PiaPlugin.Result Success
         {
-            get { return Make(0); }
+            get { return Make(ResultSuccess); }
         }
         public static PiaPlugin.Result InvalidState
         {
@@ -357,7 +357,7 @@ namespace PcPlatform
                 }
                 joinRandomStep = 0;
                 joinState = PiaPlugin.State.SessionJoined;
-                End(0);
+                End(ResultSuccess);
                 return;
             }
             if (joinRandomStep == 2 && id == PiaPlugin.AsyncProcessId.JoinSession)
@@ -626,7 +626,7 @@ namespace PcPlatform
                     return InvalidState;
                 uint r = PcLan.SetOpen(open);
                 // On failure the error is returned directly and no async process is started.
-                return r != 0 ? Make(r) : Immediate(open ? PiaPlugin.AsyncProcessId.OpenSession : PiaPlugin.AsyncProcessId.CloseSession, 0);
+                return r != 0 ? Make(r) : Immediate(open ? PiaPlugin.AsyncProcessId.OpenSession : PiaPlugin.AsyncProcessId.CloseSession, ResultSuccess);
             }
         }
         // Changes the session and then opens it, when that is asked for.
@@ -649,7 +649,7 @@ namespace PcPlatform
                 // nothing.
                 if (r == 0 && andOpen)
                     r = PcLan.SetOpen(true);
-                return r != 0 ? Make(r) : Immediate(andOpen ? PiaPlugin.AsyncProcessId.UpdateAndOpenSession : PiaPlugin.AsyncProcessId.UpdateSession, 0);
+                return r != 0 ? Make(r) : Immediate(andOpen ? PiaPlugin.AsyncProcessId.UpdateAndOpenSession : PiaPlugin.AsyncProcessId.UpdateSession, ResultSuccess);
             }
         }
 

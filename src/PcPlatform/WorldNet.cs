@@ -18,7 +18,7 @@ namespace PcPlatform
   internal sealed class WorldNet
   {
     // Wall-clock time for the KV records.
-    static long UtcMs { get { return (DateTime.UtcNow.Ticks - 621355968000000000L) / 10000L; } }
+    static long UtcMs { get { return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); } }
 
     readonly object gate = new object();
     enum Role { Off, Probing, Host, Client }
@@ -98,7 +98,7 @@ namespace PcPlatform
       this.log = log ?? (s => { });
       // A dedicated host always takes id 1, so any host with a higher id hands over to it under
       // the lowest-id rule.
-      MyId = dedicated ? 1ul : myId;
+      MyId = dedicated ? DedicatedId : myId;
       // The seed mixes both halves of the id, so different peers get different retry dithers.
       this.rng = new Random(unchecked((int)MyId) ^ (int)(MyId >> 32));
     }

@@ -172,7 +172,7 @@ namespace WorldHostApp
             Harness.Env.Log("Over the internet: forward UDP and TCP " + port + "-" + (port + 8 - 1) + " on the router to this PC (the same numbers outside and inside); the players add this PC's public address under Friends' addresses.");
             foreach (string m in Firewall.Report(own)) Harness.Env.Log(m);
 
-            var net = new WorldNet(port, PcPlatform.PcLanConfig.Bind, peers, "bdsp-world/" + 7 + "/" + PcPlatform.PcLanConfig.Fingerprint, 1UL, s => Harness.Env.Log(s), true);
+            var net = new WorldNet(port, PcPlatform.PcLanConfig.Bind, peers, "bdsp-world/" + LanFrame.Version + "/" + PcPlatform.PcLanConfig.Fingerprint, WorldNet.DedicatedId, s => Harness.Env.Log(s), true);
             // Cancelling keeps the process alive, so the loop ends and net.Stop runs.
             Console.CancelKeyPress += (o, e) => { e.Cancel = true; quit = true; };   // Ctrl+C: stop properly
             net.BeaconExtra = new LanWriter().Blob(PcPlatform.PcLanConfig.Card).U8(0).ToArray();
@@ -187,10 +187,10 @@ namespace WorldHostApp
                 net.Poll(events);
                 foreach (var ev in events)
                 {
-                    // Only the first Kind 3 event for an Id is logged as a join. Later ones only
+                    // Only the first Profile event for an Id is logged as a join. Later ones only
                     // refresh the stored name.
-                    if (ev.Kind == 3 && ev.Data != null && ev.Data.Length > 1) { var r = new LanReader(ev.Data, 1, ev.Data.Length - 1); string n = r.Str(); if (!names.ContainsKey(ev.Id)) Harness.Env.Log(n + " joined (" + (names.Count + 1) + " in the world)"); names[ev.Id] = n; }
-                    else if (ev.Kind == 4 && names.ContainsKey(ev.Id)) { string n2 = names[ev.Id]; names.Remove(ev.Id); Harness.Env.Log(n2 + " left (" + names.Count + " in the world)"); }
+                    if (ev.Kind == LanFrame.Profile && ev.Data != null && ev.Data.Length > 1) { var r = new LanReader(ev.Data, 1, ev.Data.Length - 1); string n = r.Str(); if (!names.ContainsKey(ev.Id)) Harness.Env.Log(n + " joined (" + (names.Count + 1) + " in the world)"); names[ev.Id] = n; }
+                    else if (ev.Kind == LanFrame.Left && names.ContainsKey(ev.Id)) { string n2 = names[ev.Id]; names.Remove(ev.Id); Harness.Env.Log(n2 + " left (" + names.Count + " in the world)"); }
                 }
                 if (DateTime.Now >= next) { next = DateTime.Now.AddMinutes(10); Harness.Env.Log(names.Count + " player(s) in the world"); }
                 // Events wait at most about 200 ms before being handled.
