@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using UnityEngine;
-using NexPlugin;
 using System.Globalization;
 
 namespace Harness

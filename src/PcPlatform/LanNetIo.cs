@@ -49,7 +49,7 @@ namespace PcPlatform
         // and the timers running.
         internal static volatile bool Blackhole;
         // Test override: when set, Connect dials this instead of the requested host.
-        internal static System.Net.IPEndPoint TestConnectTo;
+        internal static IPEndPoint TestConnectTo;
         public static Socket Listener;
         public static int ListenPort;
         public static Socket Discovery;   // UDP, same port as the listener
@@ -194,7 +194,7 @@ namespace PcPlatform
                     // address is used.
                     IPAddress ip; if (!IPAddress.TryParse(p, out ip))
                     {
-                        foreach (IPAddress c in System.Net.Dns.GetHostAddresses(p))
+                        foreach (IPAddress c in Dns.GetHostAddresses(p))
                             if (c.AddressFamily == AddressFamily.InterNetwork) { ip = c; break; }
                     }
                     if (ip != null && !list.Contains(ip)) list.Add(ip);
@@ -350,7 +350,7 @@ namespace PcPlatform
                     // Select removes every socket that is not ready from the lists it is given.
                     // After it returns, the lists hold only ready sockets, which is why Service
                     // tests membership with Contains.
-                    System.Net.Sockets.Socket.Select(
+                    Socket.Select(
                         readList.Count  > 0 ? readList  : null,
                         writeList.Count > 0 ? writeList : null,
                         errList.Count   > 0 ? errList   : null,

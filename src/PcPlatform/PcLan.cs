@@ -127,7 +127,7 @@ namespace PcPlatform
         /// <summary>
         /// Null hashes the same as an empty string.
         /// </summary>
-        static byte[] Sha(string s) { using (var h = SHA256.Create()) return h.ComputeHash(System.Text.Encoding.UTF8.GetBytes(s ?? "")); }
+        static byte[] Sha(string s) { using (var h = SHA256.Create()) return h.ComputeHash(Encoding.UTF8.GetBytes(s ?? "")); }
         /// <summary>
         /// A null on either side counts as different, even when both are null.
         /// </summary>
@@ -199,7 +199,7 @@ namespace PcPlatform
                 foreach (var st in stations)
                     if (st != null && st.Conn != null && !st.Conn.Dead) { st.Conn.Send(left); st.Conn.CloseAfterFlush = true; st.Conn.Born = LanNet.Now; }
                 LanNet.CloseHostSockets();
-                PcConfig.Log("LAN: hosted session " + (own.SessionId.ToString("x8")) + " closed (" + why + ")");
+                PcConfig.Log("LAN: hosted session " + own.SessionId.ToString("x8") + " closed (" + why + ")");
             }
             else if (role == Role.Client || joining)
             {
@@ -260,7 +260,7 @@ namespace PcPlatform
             {
                 // The body is index byte then cid, so the cid sits at bytes 1..8 and needs at
                 // least 9 bytes.
-                var rr = new LanReader(it.Body, 1, 8); return rr.U64();
+                return new LanReader(it.Body, 1, 8).U64();
             }
             return 0;
         }
@@ -315,7 +315,7 @@ namespace PcPlatform
                     {
                         // Built at most once and only if some other joined station is a target.
                         // The same bytes then go to every matching station.
-                        if (framed == null) framed = DataFrame(kind, port, c.Cid, dst, r.Rest(), true);
+                        if (framed == null) framed = DataFrame(kind, port, c.Cid, dst, r.Rest());
                         st.Conn.Send(framed);
                     }
                 // The host keeps a copy for itself only when the packet is broadcast or addressed
@@ -328,7 +328,7 @@ namespace PcPlatform
             }
             else inbox.Enqueue(new InItem { Conn = c, Type = FrameData, Body = body });
         }
-        static byte[] DataFrame(int kind, int port, ulong src, ulong dst, byte[] payload, bool whole)
+        static byte[] DataFrame(int kind, int port, ulong src, ulong dst, byte[] payload)
         {
             var w = LanWriter.Frame(FrameData);
             w.U8(kind).U16(port).U64(src).U64(dst).Bytes(payload, 0, payload.Length);
@@ -354,7 +354,7 @@ namespace PcPlatform
             w.Bytes(LanMsg.Magic, 0, 4).U8(BeaconMsg).U8(BeaconKind).U32(nonce).U16(LanNet.ListenPort);
             w.U32(own.SessionId).U64(MyCid);
             // Flags: bit 0 means opened, bit 1 means password protected.
-            w.U16(own.GameMode).U16((ushort)StationCount()).U16(own.Min).U16(own.Max).U8((byte)((own.Opened ? 1 : 0) | (own.Passworded ? 2 : 0)));
+            w.U16(own.GameMode).U16(StationCount()).U16(own.Min).U16(own.Max).U8((own.Opened ? 1 : 0) | (own.Passworded ? 2 : 0));
             w.U64(own.LocalCommId).I32(own.CommVersion).Bytes(own.KeyHash, 0, 32).Bytes(own.WKeyHash, 0, 32);
             w.Str(own.Fingerprint).Str(myName).Blob(own.AppData);
             return w.ToArray();
@@ -430,12 +430,12 @@ namespace PcPlatform
                 browsed.Add(s);
                 // A ResultSize of 0 sets no extra limit.
                 if (browsed.Count >= browseListMax) break;                      // session list max is our own budget: the filter's result size only ever curtails further
-                if (filter.ResultSize > 0 && browsed.Count >= (long)filter.ResultSize) break;
+                if (filter.ResultSize > 0 && browsed.Count >= filter.ResultSize) break;
             }
             if (skippedOtherBuild > 0) PcConfig.Log("LAN: " + skippedOtherBuild + " session(s) of a different game build / mod set not listed (this build " + PcLanConfig.Fingerprint + ", " + PcLanConfig.Label + ")");
             if (browsed.Count > 0)
             {
-                var sb = new System.Text.StringBuilder("LAN: browse found");
+                var sb = new StringBuilder("LAN: browse found");
                 foreach (var s in browsed) sb.Append(" [").Append(s.Where).Append(' ').Append(s.SessionId.ToString("x8")).Append(' ').Append(s.Cur).Append('/').Append(s.Max)
                     .Append(s.Opened ? "" : " closed").Append(s.Passworded ? " pw" : "").Append(" data ").Append(s.AppData.Length).Append(']');
                 PcConfig.Log(sb.ToString());
@@ -814,7 +814,7 @@ namespace PcPlatform
             if (dst != 0 && (dst == MyCid || Station(dst) == null)) return ResultInvalidArgument;
             var payload = new byte[size];
             if (size > 0) Marshal.Copy(data, payload, 0, (int)size);
-            var frame = DataFrame(kind, port, MyCid, dst, payload, true);
+            var frame = DataFrame(kind, port, MyCid, dst, payload);
             // A client sends everything to the host, which relays it to the other stations.
             if (role == Role.Client) hostConn.Send(frame);
             else foreach (var st in stations)
@@ -861,7 +861,7 @@ namespace PcPlatform
         internal static int MyIndex { get { return role != Role.None ? myIndex : -1; } }
         internal static string DescribeStations()
         {
-            var sb = new System.Text.StringBuilder("status " + Status + ", " + role + ", me " + MyCid.ToString("x") + ", stations");
+            var sb = new StringBuilder("status " + Status + ", " + role + ", me " + MyCid.ToString("x") + ", stations");
             foreach (var st in stations) if (st != null) sb.Append(' ').Append(st.Index).Append('=').Append(st.Cid.ToString("x")).Append(st.Conn == null ? "" : st.Conn.Dead ? "(dead)" : st.Conn.Joined ? "" : "(not joined)");
             return sb.ToString();
         }

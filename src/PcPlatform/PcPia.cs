@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -28,7 +27,7 @@ namespace PcPlatform
             // The viewer type is bits 10 to 12 of the value and the handling type is bits 13 to
             // 17. For 68616, 68616 >> 10 is 67 and 67 & 7 gives 3; 68616 >> 13 is 8 and 8 & 31
             // gives 8.
-            return new PiaPlugin.Result((PiaPlugin.ResultValue)value, 0u, (PiaPlugin.ViewerType)((int)(value >> 10) & 7), (PiaPlugin.HandlingType)((int)(value >> 13) & 31));
+            return new PiaPlugin.Result((PiaPlugin.ResultValue)value, 0u, (PiaPlugin.ViewerType)((value >> 10) & 7), (PiaPlugin.HandlingType)((value >> 13) & 31));
         }
 
         public static PiaPlugin.Result Success
@@ -888,7 +887,7 @@ namespace PcPlatform
                 if (!SessionReady || !PcLan.InSession)
                     return 0;
                 // 0 means no session, 1 open and 2 closed.
-                return PcLan.IsOpen ? (uint)1 : (uint)2;
+                return PcLan.IsOpen ? 1u : 2u;
             }
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -38,7 +37,7 @@ namespace PcPlatform
     volatile bool running;
     internal volatile bool Blackhole;
     internal volatile bool TestDeaf;
-    internal System.Net.IPEndPoint TestConnectTo;
+    internal IPEndPoint TestConnectTo;
     public volatile byte[] BeaconExtra;     // the host's share of the game's lobby beacon
     readonly Random rng;
 
@@ -55,7 +54,7 @@ namespace PcPlatform
     bool welcomed;
     ulong hostId;
     long probeUntil, nextProbe, nextHostProbe, rejoinAt, nextClientScan;
-    struct HostSeen { public ulong Id; public System.Net.IPEndPoint Tcp; }
+    struct HostSeen { public ulong Id; public IPEndPoint Tcp; }
     readonly List<HostSeen> seen = new List<HostSeen>();
     readonly Dictionary<ulong, OtherWorld> others = new Dictionary<ulong, OtherWorld>();
     public Action<ulong, byte[]> TunnelSink = LanTunnel.Receive;
@@ -608,7 +607,7 @@ namespace PcPlatform
           var b = new LanWriter();
           b.Bytes(new byte[] { (byte)'B', (byte)'D', (byte)'W', (byte)'D' }, 0, 4)
             .U8(LanFrame.Version).U8(LanFrame.Beacon).U64(MyId).Str(fingerprint)
-            .U8((byte)Math.Min(255, (dedicated ? 0 : 1) + CountWelcomed())).U16(listenPort).Blob(BeaconExtra);
+            .U8(Math.Min(255, (dedicated ? 0 : 1) + CountWelcomed())).U16(listenPort).Blob(BeaconExtra);
           try { s.SendTo(b.ToArray(), from); } catch (SocketException) { }
         }
         else if (!hostSocket && typ == LanFrame.Beacon)
@@ -731,7 +730,7 @@ namespace PcPlatform
           if (c.InLen - p - 2 < len) break;
           byte type = c.In[p + 2];
           byte[] body = new byte[len - 1];
-          System.Buffer.BlockCopy(c.In, p + 3, body, 0, len - 1);
+          Buffer.BlockCopy(c.In, p + 3, body, 0, len - 1);
           p += 2 + len;
           Frame(c, type, body);
           // A frame such as Bye can kill the connection, so nothing after it is parsed.

@@ -1,8 +1,5 @@
-using System;
 using System.IO;
 using System.Collections.Generic;
-using System.Diagnostics;
-using NexPlugin;
 
 namespace UnityEngine
 {

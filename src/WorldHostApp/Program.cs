@@ -1,4 +1,3 @@
-using NexPlugin;
 using PcPlatform;
 using System;
 using System.Collections.Generic;
@@ -152,11 +151,11 @@ namespace WorldHostApp
             // The command-line values go into Ini before PcLanConfig.Load runs.
             if (bind != null) Harness.Env.Ini["lan_bind"] = bind;
             if (peersArg != null) Harness.Env.Ini["lan_peers"] = peersArg;
-            PcPlatform.PcLanConfig.Load();
+            PcLanConfig.Load();
 
             // Friends sitting elsewhere on the net: their addresses, resolved once.
             var peers = new List<IPAddress>();
-            foreach (string s in PcPlatform.PcLanConfig.Peers)
+            foreach (string s in PcLanConfig.Peers)
                 try
                 {
                     IPAddress a;
@@ -166,16 +165,16 @@ namespace WorldHostApp
                     else foreach (var h in Dns.GetHostAddresses(s)) { if (h.AddressFamily == AddressFamily.InterNetwork) { peers.Add(h); break; } }
                 }
                 catch (Exception e) { Harness.Env.Log("peer " + s + ": " + e.Message); }
-            Harness.Env.Log("uDPRE World Host - game build " + PcPlatform.PcLanConfig.Fingerprint + " (" + PcPlatform.PcLanConfig.FamilyName(PcPlatform.PcLanConfig.Family) + ", uDPRE " + PcPlatform.PcLanConfig.Release + "; mods here: " + PcPlatform.PcLanConfig.Label + ")");
+            Harness.Env.Log("uDPRE World Host - game build " + PcLanConfig.Fingerprint + " (" + PcLanConfig.FamilyName(PcLanConfig.Family) + ", uDPRE " + PcLanConfig.Release + "; mods here: " + PcLanConfig.Label + ")");
             Harness.Env.Log("Players of this game (same game data and uDPRE version - cosmetic mods may differ) join this world automatically. Ctrl+C or close the window to stop.");
             // For example, port 39310 gives 39310-39317.
             Harness.Env.Log("Over the internet: forward UDP and TCP " + port + "-" + (port + 8 - 1) + " on the router to this PC (the same numbers outside and inside); the players add this PC's public address under Friends' addresses.");
             foreach (string m in Firewall.Report(own)) Harness.Env.Log(m);
 
-            var net = new WorldNet(port, PcPlatform.PcLanConfig.Bind, peers, "bdsp-world/" + LanFrame.Version + "/" + PcPlatform.PcLanConfig.Fingerprint, WorldNet.DedicatedId, s => Harness.Env.Log(s), true);
+            var net = new WorldNet(port, PcLanConfig.Bind, peers, "bdsp-world/" + LanFrame.Version + "/" + PcLanConfig.Fingerprint, WorldNet.DedicatedId, s => Harness.Env.Log(s), true);
             // Cancelling keeps the process alive, so the loop ends and net.Stop runs.
             Console.CancelKeyPress += (o, e) => { e.Cancel = true; quit = true; };   // Ctrl+C: stop properly
-            net.BeaconExtra = new LanWriter().Blob(PcPlatform.PcLanConfig.Card).U8(0).ToArray();
+            net.BeaconExtra = new LanWriter().Blob(PcLanConfig.Card).U8(0).ToArray();
             net.Start();
             var names = new Dictionary<ulong, string>();
             var events = new List<WorldEvent>();
@@ -189,7 +188,7 @@ namespace WorldHostApp
                 {
                     // Only the first Profile event for an Id is logged as a join. Later ones only
                     // refresh the stored name.
-                    if (ev.Kind == LanFrame.Profile && ev.Data != null && ev.Data.Length > 1) { var r = new LanReader(ev.Data, 1, ev.Data.Length - 1); string n = r.Str(); if (!names.ContainsKey(ev.Id)) Harness.Env.Log(n + " joined (" + (names.Count + 1) + " in the world)"); names[ev.Id] = n; }
+                    if (ev.Kind == LanFrame.Profile && ev.Data != null && ev.Data.Length > 1) { string n = new LanReader(ev.Data, 1, ev.Data.Length - 1).Str(); if (!names.ContainsKey(ev.Id)) Harness.Env.Log(n + " joined (" + (names.Count + 1) + " in the world)"); names[ev.Id] = n; }
                     else if (ev.Kind == LanFrame.Left && names.ContainsKey(ev.Id)) { string n2 = names[ev.Id]; names.Remove(ev.Id); Harness.Env.Log(n2 + " left (" + names.Count + " in the world)"); }
                 }
                 if (DateTime.Now >= next) { next = DateTime.Now.AddMinutes(10); Harness.Env.Log(names.Count + " player(s) in the world"); }
