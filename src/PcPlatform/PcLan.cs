@@ -34,7 +34,7 @@ namespace PcPlatform
         const uint ResultInvalidState = 68616;
 
         const byte FrameConnStart = 1, FrameAnswer = 2, FrameStaJoined = 3, FrameStaLeft = 4, FrameData = 5, FrameLeft = 8, FrameClosed = 9;
-        const byte Protocol = 3, BeaconMsg = 3, ProbeKind = 1, BeaconKind = 2;
+        const byte Protocol = 3, DatagramVersion = 3, ProbeKind = 1, BeaconKind = 2;
 
         // a leave is held back (a few rounds at most) while packets from the leaving station are still queued
         static int heldLeave = 0;
@@ -217,7 +217,7 @@ namespace PcPlatform
 
         // --- dispatch (owner thread only) -----------------------------------------------------
 
-        internal static uint TakeDispatchErrorPeek() { return dispatchError; }
+        internal static uint PeekDispatchError() { return dispatchError; }
         internal static void ClearDispatchError() { dispatchError = ResultOk; }
 
         internal static void Dispatch()
@@ -351,7 +351,7 @@ namespace PcPlatform
             // Beacons answer only probes that carry this session's local comm id.
             if (probeBody.Bad || cid != own.LocalCommId) return null;
             var w = new LanWriter();
-            w.Bytes(LanMsg.Magic, 0, 4).U8(BeaconMsg).U8(BeaconKind).U32(nonce).U16(LanNet.ListenPort);
+            w.Bytes(LanMsg.Magic, 0, 4).U8(DatagramVersion).U8(BeaconKind).U32(nonce).U16(LanNet.ListenPort);
             w.U32(own.SessionId).U64(MyCid);
             // Flags: bit 0 means opened, bit 1 means password protected.
             w.U16(own.GameMode).U16(StationCount()).U16(own.Min).U16(own.Max).U8((own.Opened ? 1 : 0) | (own.Passworded ? 2 : 0));
@@ -398,7 +398,7 @@ namespace PcPlatform
             skippedOtherBuild = 0;
             nonce = Random32();
             var w = new LanWriter();
-            w.Bytes(LanMsg.Magic, 0, 4).U8(BeaconMsg).U8(ProbeKind).U64(f.LocalCommId).U32(nonce);
+            w.Bytes(LanMsg.Magic, 0, 4).U8(DatagramVersion).U8(ProbeKind).U64(f.LocalCommId).U32(nonce);
             probe = w.ToArray();
             probeTargets = LanNet.ProbeTargets();
             browsing = true;

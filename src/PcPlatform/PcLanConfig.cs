@@ -88,7 +88,7 @@ namespace PcPlatform
                         else if (key == "label") label = value;
                         else if (key == "family") family = value;
                         else if (key == "release") release = value;
-                            else if (key == "dpr_tables") dpr = value;
+                        else if (key == "dpr_tables") dpr = value;
                         else if (key == "code") code = value;
                     }
             }
@@ -152,11 +152,11 @@ namespace PcPlatform
             // A card shorter than two bytes is reported as an older build.
             if (card == null || card.Length < 2) return "an older uDPRE";
             var r = new LanReader(card, 0, card.Length);
-            var card_version = r.U8();
+            var cardVersion = r.U8();
             var proto = r.U8();
             // Either mismatch rejects the card, and the protocol number alone decides between
             // "older" and "newer".
-            if (card_version != CardVersion || proto != Protocol)
+            if (cardVersion != CardVersion || proto != Protocol)
                 return proto < Protocol ? "an older uDPRE" : "a newer uDPRE";
             var family = r.Str();
             var release = r.Str();

@@ -483,8 +483,8 @@ namespace PcPlatform
             lock (PcLan.Gate)
             {
                 // A pending error is reported as a Result; on the LAN, HandleErrorAsync clears it.
-                if (Lan && PcLan.TakeDispatchErrorPeek() != 0)
-                    return Make(PcLan.TakeDispatchErrorPeek());
+                if (Lan && PcLan.PeekDispatchError() != 0)
+                    return Make(PcLan.PeekDispatchError());
                 return Success;
             }
         }

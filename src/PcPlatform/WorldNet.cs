@@ -640,8 +640,7 @@ namespace PcPlatform
             // A host with a higher id keeps beaconing although it should have joined us: it cannot
             // hear this game. After six seconds of that, with nobody joined here, this host hands
             // over and joins it.
-            if (!dedicated)
-            if (id > MyId)
+            if (!dedicated && id > MyId)
             {
               long now = Now;
               // Tracks the lowest higher-id host that is heard one way. The timer restarts if that

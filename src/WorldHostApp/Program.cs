@@ -189,7 +189,7 @@ namespace WorldHostApp
                     // Only the first Profile event for an Id is logged as a join. Later ones only
                     // refresh the stored name.
                     if (ev.Kind == LanFrame.Profile && ev.Data != null && ev.Data.Length > 1) { string n = new LanReader(ev.Data, 1, ev.Data.Length - 1).Str(); if (!names.ContainsKey(ev.Id)) Harness.Env.Log(n + " joined (" + (names.Count + 1) + " in the world)"); names[ev.Id] = n; }
-                    else if (ev.Kind == LanFrame.Left && names.ContainsKey(ev.Id)) { string n2 = names[ev.Id]; names.Remove(ev.Id); Harness.Env.Log(n2 + " left (" + names.Count + " in the world)"); }
+                    else if (ev.Kind == LanFrame.Left && names.ContainsKey(ev.Id)) { string n = names[ev.Id]; names.Remove(ev.Id); Harness.Env.Log(n + " left (" + names.Count + " in the world)"); }
                 }
                 if (DateTime.Now >= next) { next = DateTime.Now.AddMinutes(10); Harness.Env.Log(names.Count + " player(s) in the world"); }
                 // Events wait at most about 200 ms before being handled.
